@@ -52,6 +52,7 @@ namespace ClientClaimer
             TextAt(left,"专属于你，\n一步领取。",28,49,205,88,21,Ink,true);TextAt(left,"输入卡密，\n将专属客户端保存到桌面。",28,157,208,68,10,Muted,false);
             TextAt(left,"01",28,259,32,24,9,Blue,true);TextAt(left,"验证卡密",70,257,150,24,9,Muted,false);
             TextAt(left,"02",28,298,32,24,9,Blue,true);TextAt(left,"保存桌面",70,296,150,24,9,Muted,false);
+            steps.Location=new Point(12,263);steps.Size=new Size(10,49);left.Controls.Add(steps);
             var right=new Panel{BackColor=Color.FromArgb(39,39,39),Location=new Point(245,104),Size=new Size(634,460)};Controls.Add(right);
             right.Controls.Add(new Panel{BackColor=Color.FromArgb(66,66,66),Size=new Size(1,460)});
             statePill=TextAt(right,"准备就绪",38,25,555,23,9,Blue,true);
