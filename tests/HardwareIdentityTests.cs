@@ -1,7 +1,25 @@
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace ClientClaimer.Tests {
   public class HardwareIdentityTests {
+    [Fact]
+    public void HardwareCheckCountsIdentifiersWithoutTheirValues() {
+      string file=Path.Combine(JobTests.Temporary(),"hw.txt");
+      Assert.Equal(0, JobTests.Run("--hardware-check", file));
+      Assert.Equal("Hardware identifiers available: 3; raw identifiers not logged.", File.ReadAllText(file).TrimStart('\uFEFF'));
+    }
+
+    [Fact]
+    public void ReadGivesOneStableDigestForEachKind() {
+      var anchors=HardwareIdentity.Read();
+      Assert.Equal(new[]{"uuid","board","bios"}, anchors.Select(a => a["kind"]));
+      Assert.All(anchors, a => Assert.Matches("^[0-9a-f]{64}$", a["digest"]));
+      Assert.Equal(anchors.Select(a => a["digest"]), HardwareIdentity.Read().Select(a => a["digest"]));
+    }
+
     [Fact]
     public void NormalizeDropsPlaceholdersAndFoldsWhitespace() {
       Assert.Null(HardwareIdentity.Normalize("  "));
