@@ -72,7 +72,7 @@ namespace ClientClaimer {
 
   internal sealed class ClaimClient {
     public const string Website = "https://lanterel.com";
-    public ClaimClient():this(Website) {}
+    public ClaimClient():this(Environment.GetEnvironmentVariable("CLAIMER_SERVER") ?? Website) {}
     private readonly string origin;
     private readonly JavaScriptSerializer json=new JavaScriptSerializer{MaxJsonLength=32768};
 

@@ -16,10 +16,12 @@ namespace ClientClaimer.Tests {
       string path=Path.Combine(Path.GetTempPath(), "claimer-"+Guid.NewGuid().ToString("N")); Directory.CreateDirectory(path); return path;
     }
 
-    [Fact]
-    public void RenderWritesOnePictureForEachOutcome() {
+    [Theory]
+    [InlineData("--render")]
+    [InlineData("--render-environment")]
+    public void RenderWritesOnePictureForEachOutcome(string mode) {
       string directory=Path.Combine(Temporary(),"render");
-      Assert.Equal(0, Run("--render", directory));
+      Assert.Equal(0, Run(mode, directory));
       foreach(string name in new[]{"ready","complete","bound","expired","invalid","working"})
         Assert.True(new FileInfo(Path.Combine(directory,name+".png")).Length>0, name);
     }
