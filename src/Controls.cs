@@ -4,7 +4,7 @@ using System.Windows.Forms;
 namespace ClientClaimer {
   /// <summary>The raised panel of the title strip, the card field, the environment section, the footer and the completion card.</summary>
   internal sealed class Surface : Panel {
-    public Surface() { BackColor=Color.FromArgb(39,39,39); DoubleBuffered=true; }
+    public Surface() { BackColor=Color.FromArgb(39,39,39); }
   }
 
   /// <summary>
@@ -13,7 +13,7 @@ namespace ClientClaimer {
   /// </summary>
   internal sealed class StepBar : Control {
     public int Stage=-1;
-    public StepBar() { DoubleBuffered=true; }
+    public StepBar() { }
     protected override void OnPaint(PaintEventArgs e) {
       e.Graphics.SmoothingMode=System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
       int current=Stage<0 ? -1 : Stage<2 ? 0 : 1, x=Width/2, gap=Height-Width;
