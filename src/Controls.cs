@@ -13,7 +13,6 @@ namespace ClientClaimer {
   /// </summary>
   internal sealed class StepBar : Control {
     public int Stage=-1;
-    public StepBar() { }
     protected override void OnPaint(PaintEventArgs e) {
       e.Graphics.SmoothingMode=System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
       int current=Stage<0 ? -1 : Stage<2 ? 0 : 1, x=Width/2, gap=Height-Width;
