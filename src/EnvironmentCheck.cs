@@ -42,8 +42,8 @@ namespace ClientClaimer {
           bool recognized=Flag(d,"recognized");
           bool serviceFound=Flag(d,"service");
           string state=Text(d,"state");
-          if(recognized && serviceFound!=false && state=="Running") loaded++;
-          else if(recognized && serviceFound!=false && state=="Stopped") installed++;
+          if(recognized && serviceFound && state=="Running") loaded++;
+          else if(recognized && serviceFound && state=="Stopped") installed++;
           else if(recognized && !serviceFound) filesOnly++;
           else other++;
           details.AppendLine();
