@@ -33,7 +33,7 @@ namespace ClientClaimer.Tests {
     [Fact]
     public void ClaimReadsTheDeviceAndShowsTheServersRefusal() {
       Environment.SetEnvironmentVariable("CLAIMER_SERVER", server.Address);
-      Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", JobTests.Temporary());
+      Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", ProgramTests.Temporary());
       var reports=new Reports();
       var failure=Assert.Throws<ClaimFailure>(() => new ClaimClient().Receive("ABCD-1234", reports, CancellationToken.None));
       Assert.Equal("CARD_INVALID", failure.Code);
@@ -46,8 +46,8 @@ namespace ClientClaimer.Tests {
       var closed=new ClaimClient("http://127.0.0.1:"+ClaimServer.FreePort());
       var anchors=HardwareIdentity.Read();
       Assert.Equal("CARD_INPUT", Assert.Throws<ClaimFailure>(() => closed.Receive("卡 密", new Reports(), CancellationToken.None)).Code);
-      Assert.Equal("DESKTOP_MISSING", Assert.Throws<ClaimFailure>(() => closed.ReceiveWithIdentity("ABCD", anchors, Path.Combine(JobTests.Temporary(),"none"), new Reports(), CancellationToken.None)).Code);
-      Assert.Equal("NETWORK", Assert.Throws<ClaimFailure>(() => closed.ReceiveWithIdentity("ABCD", anchors, JobTests.Temporary(), new Reports(), CancellationToken.None)).Code);
+      Assert.Equal("DESKTOP_MISSING", Assert.Throws<ClaimFailure>(() => closed.ReceiveWithIdentity("ABCD", anchors, Path.Combine(ProgramTests.Temporary(),"none"), new Reports(), CancellationToken.None)).Code);
+      Assert.Equal("NETWORK", Assert.Throws<ClaimFailure>(() => closed.ReceiveWithIdentity("ABCD", anchors, ProgramTests.Temporary(), new Reports(), CancellationToken.None)).Code);
     }
 
     [Fact]

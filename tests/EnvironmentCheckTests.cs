@@ -5,8 +5,8 @@ namespace ClientClaimer.Tests {
   public class EnvironmentCheckTests {
     [Fact]
     public void EnvironmentCheckWritesTheProbesReport() {
-      string file=Path.Combine(JobTests.Temporary(),"env.txt");
-      Assert.Equal(0, JobTests.Run("--environment-check", file));
+      string file=Path.Combine(ProgramTests.Temporary(),"env.txt");
+      Assert.Equal(0, ProgramTests.Run("--environment-check", file));
       string report=File.ReadAllText(file);
       Assert.Contains("安全启动：", report);
       Assert.Contains("ACE 汇总：", report);

@@ -6,8 +6,8 @@ namespace ClientClaimer.Tests {
   public class HardwareIdentityTests {
     [Fact]
     public void HardwareCheckCountsIdentifiersWithoutTheirValues() {
-      string file=Path.Combine(JobTests.Temporary(),"hw.txt");
-      Assert.Equal(0, JobTests.Run("--hardware-check", file));
+      string file=Path.Combine(ProgramTests.Temporary(),"hw.txt");
+      Assert.Equal(0, ProgramTests.Run("--hardware-check", file));
       Assert.Equal("Hardware identifiers available: 3; raw identifiers not logged.", File.ReadAllText(file).TrimStart('\uFEFF'));
     }
 

@@ -4,9 +4,9 @@ using System.IO;
 using Xunit;
 
 namespace ClientClaimer.Tests {
-  public class JobTests : IClassFixture<ClaimServer> {
-    // The jobs that check the connection reach the claim-server stand-in, as under stubs/start.
-    public JobTests(ClaimServer server) { Environment.SetEnvironmentVariable("CLAIMER_SERVER", server.Address); }
+  public class ProgramTests : IClassFixture<ClaimServer> {
+    // The modes that check the connection reach the claim-server stand-in, as under stubs/start.
+    public ProgramTests(ClaimServer server) { Environment.SetEnvironmentVariable("CLAIMER_SERVER", server.Address); }
 
     // Runs the program as its start command does: the exe under Mono, from stubs/windows.
     internal static int Run(params string[] args) {
